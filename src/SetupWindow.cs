@@ -373,13 +373,11 @@ namespace IxneVio.EmTroLy.Setup
 
         private static ImageSource ImagingCreateIconFromExe(string exePath)
         {
-            var uri = new Uri(exePath, UriKind.Absolute);
-            var decoder = new IconBitmapDecoder(uri, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-            if (decoder.Frames != null && decoder.Frames.Count > 0)
+            using (var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath))
             {
-                return decoder.Frames[0];
+                return icon == null ? null : System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
+                    icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             }
-            return null;
         }
 
         private static bool TryLoadEmbeddedBrandLogo(Image target)
@@ -589,6 +587,10 @@ namespace IxneVio.EmTroLy.Setup
                     // The short pause lets the final 100% update paint before the window closes or
                     // the installer starts.
                     Thread.Sleep(280);
+                    if (_cancelled)
+                    {
+                        throw new OperationCanceledException();
+                    }
                     if (!_options.DownloadOnly)
                     {
                         Program.LaunchInstaller(path);
