@@ -365,13 +365,13 @@ namespace IxneVio.EmTroLy.Setup
                 var exePath = Assembly.GetExecutingAssembly().Location;
                 if (!string.IsNullOrEmpty(exePath) && File.Exists(exePath))
                 {
-                    Icon = ImagingCreateIconFromExe(exePath);
+                    Icon = CreateIconFromExe(exePath);
                 }
             }
             catch { }
         }
 
-        private static ImageSource ImagingCreateIconFromExe(string exePath)
+        private static ImageSource CreateIconFromExe(string exePath)
         {
             using (var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath))
             {
