@@ -272,16 +272,13 @@ namespace IxneVio.EmTroLy.Setup
                                     // for hashing and 100 for done. Example: 30 MB of 60 MB gives
                                     // 48.
                                     Int32 pct = (Int32)Math.Min(96L, Math.Max(10L, (soFar * 96L) / total));
-                                    Double mb1 = soFar / 1048576.0;
-                                    Double mb2 = total / 1048576.0;
-                                    reportProgress(String.Format("Đang tải bộ cài Em Trợ Lý{0} ({1:0.0} / {2:0.0} MB)...", label, mb1, mb2), pct);
+                                    reportProgress(String.Format("Đang tải bộ cài Em Trợ Lý{0} ({1:0.0} / {2:0.0} MB)...", label, soFar / 1048576.0, total / 1048576.0), pct);
                                 }
                                 else
                                 {
-                                    Double mbOnly = soFar / 1048576.0;
                                     // Without a Content-Length the total is unknown, so the bar
                                     // holds at 50 and only the megabyte count moves.
-                                    reportProgress(String.Format("Đang tải bộ cài Em Trợ Lý{0} ({1:0.0} MB)...", label, mbOnly), 50);
+                                    reportProgress(String.Format("Đang tải bộ cài Em Trợ Lý{0} ({1:0.0} MB)...", label, soFar / 1048576.0), 50);
                                 }
                             }
                         }
