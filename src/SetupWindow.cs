@@ -118,7 +118,7 @@ namespace IxneVio.EmTroLy.Setup
       </Border>
     </DockPanel>
 
-    <!-- Title & Clear Subtitle (Full Wrapping, Never Clips) -->
+    <!-- Title & Subtitle -->
     <TextBlock Text='Em Trợ Lý — Bộ Cài Đặt Chính Thức'
                FontSize='17.5'
                FontWeight='Bold'
@@ -178,7 +178,7 @@ namespace IxneVio.EmTroLy.Setup
               CornerRadius='5'/>
     </Border>
 
-    <!-- Friendly Inline Error Banner (Replaces raw system popup) -->
+    <!-- Inline Error Banner -->
     <Border x:Name='ErrorBanner'
             Background='#FEF2F2'
             BorderBrush='#FECACA'
