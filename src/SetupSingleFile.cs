@@ -2,14 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
 namespace IxneVio.EmTroLy.Setup
 {
     internal sealed class BootstrapOptions
